@@ -1,0 +1,9 @@
+namespace GalveNor
+{
+    /// <summary>
+    /// Empty class; it patches nothing.
+    /// </summary>
+    class ParticleMist_Patch
+    {
+    }
+}
