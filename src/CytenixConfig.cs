@@ -33,7 +33,7 @@ namespace GalveNor
         /// Call once at plugin start. SyncedConfig entries are shared with clients; only
         /// s_logGuiLayout is bound locally.
         /// </summary>
-        public static void SetupConfig (Brameza.Mod instance)
+        public static void SetupConfig (Mod instance)
         {
             s_totalCytenixAreaLimit = instance.SyncedConfig (
                 section: "Config", key: "TotalPlayerAreaLimit",

@@ -78,9 +78,9 @@ namespace GalveNor
         /// <summary>
         /// Binds an entry to the config file and registers it for server-to-client sync.
         /// </summary>
-        public ConfigEntry<T> SyncedConfig<T>(string group, string name, T defaultVal, string desc)
+        public ConfigEntry<T> SyncedConfig<T>(string section, string key, T defaultValue, string description)
         {
-            ConfigEntry<T> configEntry = Config.Bind(group, name, defaultVal, new ConfigDescription(desc));
+            ConfigEntry<T> configEntry = Config.Bind(section, key, defaultValue, new ConfigDescription(description));
 
             SyncedConfigEntry<T> syncedConfigEntry = configSync.AddConfigEntry(configEntry);
             syncedConfigEntry.SynchronizedConfig = true;
