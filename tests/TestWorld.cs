@@ -1,4 +1,6 @@
+using GalveNor;
 using UnityEngine;
+using Xunit;
 
 // One plug-in and one world per test run, as in a game session: the loader adds the plug-in
 // once (its patches apply once), then the world starts. Each test works in its own spot.
@@ -21,5 +23,29 @@ public static class TestWorld
     {
         s_nextSpot += 1000f;
         return new Vector3(s_nextSpot, 0f, 0f);
+    }
+
+    // The game's placement: the creator picks the Skýla in the Hammer and places it at the spot.
+    public static Cytenix PlaceSkyla(Player creator, Vector3 position)
+    {
+        Piece piece = ZNetScene.instance.GetPrefab(Cytenix.s_prefabName).GetComponent<Piece>();
+        creator.SetSelectedPiece(piece, position);
+        Assert.True(creator.TryPlacePiece(piece), creator.m_lastMessage);
+        creator.SetSelectedPiece(null, position);
+        foreach (Cytenix cytenix in Cytenix.s_localCytenixList)
+            if (cytenix.transform.position == position)
+                return cytenix;
+        return null;
+    }
+
+    // Activated by its creator with E, then charged on the frame tick to the given power.
+    public static Cytenix ChargedSkyla(Player creator, Vector3 position, float power = 1f)
+    {
+        Cytenix cytenix = PlaceSkyla(creator, position);
+        Assert.True(cytenix.Interact(creator, false, false));
+        CytenixConfig.s_cytenixPowerUpTime.Value = 10;
+        while (cytenix.GetCytenixPower() < power)
+            Frame.Tick(0.25f);
+        return cytenix;
     }
 }
