@@ -43,7 +43,14 @@ public enum GlobalKeys
     NoBuildCost,
     PlayerDamage,
     EnemyDamage,
-    NoPortals
+    NoPortals,
+    defeated_eikthyr,
+    defeated_gdking,
+    defeated_bonemass,
+    defeated_dragon,
+    defeated_goblinking,
+    defeated_queen,
+    defeated_fader
 }
 
 public class ZoneSystem : MonoBehaviour

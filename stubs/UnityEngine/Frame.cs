@@ -1,6 +1,7 @@
 // Stand-in for Unity's player loop (Time, Update, LateUpdate, Invoke/InvokeRepeating) and its
 // Debug log. Frame.Tick(dt) is the host's frame: it advances Time.time, runs the due invokes, the
-// systems a host or stand-in registered (input, main-thread queue), then Update and LateUpdate.
+// systems a host or stand-in registered (input, main-thread queue), then Start (once, before a
+// behaviour's first Update), Update and LateUpdate.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,6 +31,7 @@ namespace UnityEngine
         private static readonly List<Behaviour> s_behaviours = new List<Behaviour>();
         private static readonly List<Scheduled> s_scheduled = new List<Scheduled>();
         private static readonly List<Action> s_systems = new List<Action>();
+        private static readonly List<Behaviour> s_toStart = new List<Behaviour>();
 
         /// <summary>Registers a per-frame step that runs before Update, such as input or a main-thread queue.</summary>
         public static void AddSystem(Action system)
@@ -37,7 +39,11 @@ namespace UnityEngine
             if (!s_systems.Contains(system)) s_systems.Add(system);
         }
 
-        internal static void Register(Behaviour b) => s_behaviours.Add(b);
+        internal static void Register(Behaviour b)
+        {
+            s_behaviours.Add(b);
+            s_toStart.Add(b);
+        }
 
         internal static void Schedule(MonoBehaviour target, string method, float delay, float repeat) =>
             s_scheduled.Add(new Scheduled { Target = target, Method = method, Due = Time.time + delay, Repeat = repeat });
@@ -67,6 +73,9 @@ namespace UnityEngine
             foreach (Action system in s_systems.ToList()) system();
 
             s_behaviours.RemoveAll(b => !b);
+            s_toStart.RemoveAll(b => !b);
+            foreach (Behaviour b in s_toStart.ToList())
+                if (b.isActiveAndEnabled && s_toStart.Remove(b)) Component.Invoke(b, "Start");
             foreach (Behaviour b in s_behaviours.ToList())
                 if (b && b.isActiveAndEnabled) Component.Invoke(b, "Update");
             foreach (Behaviour b in s_behaviours.ToList())
@@ -88,6 +97,7 @@ namespace UnityEngine
             GameObject.s_world.Clear();
             s_behaviours.Clear();
             s_scheduled.Clear();
+            s_toStart.Clear();
             Time.time = 0;
         }
     }
