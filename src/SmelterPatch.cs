@@ -101,6 +101,9 @@ namespace GalveNor
         [HarmonyPatch(typeof(Smelter), "SetBakeTimer")]
         public static class Smelter_SetBakeTimer_Patch
         {
+            // Set while the postfix writes the scaled timer, so that nested call is not scaled again.
+            private static bool s_scaling;
+
             public static bool Prefix(Smelter __instance, ref float __state)
             {
                 __state = GetBakeTimer(__instance);
@@ -109,16 +112,17 @@ namespace GalveNor
 
             public static void Postfix(Smelter __instance, float __state)
             {
-                if (!Cytenix.ChimeApplies(__instance.transform.position, Cytenix.ChimeType.CHIME_INDUSTRY))
+                if (s_scaling || !Cytenix.ChimeApplies(__instance.transform.position, Cytenix.ChimeType.CHIME_INDUSTRY))
                     return;
                 float timer = GetBakeTimer(__instance);
                 float deltaTime = timer - __state;
                 if (deltaTime <= 0)
                     return;  // Only speed up if time passes
-                // Example: going from 2.0 to 3.0 becomes 3.2. The nested SetBakeTimer sees a
-                // positive delta too and scales it again.
+                // Example: going from 2.0 to 3.0 becomes 3.2.
                 float newTime = __state + (deltaTime * 1.20f);
+                s_scaling = true;
                 SetBakeTimer(__instance, newTime);
+                s_scaling = false;
             }
         }
     }

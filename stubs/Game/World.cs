@@ -200,13 +200,15 @@ public class Plant : MonoBehaviour
 
     public float GetGrowTime() => m_growTime;
 
-    // The plant becomes its grown pickable.
+    // The plant becomes its grown pickable; like Unity's Destroy, the plant goes at the next frame.
     public GameObject Grow()
     {
         GameObject grown = Instantiate(m_grownPrefabs[0], transform.position, transform.rotation);
-        ZNetScene.instance.Destroy(gameObject);
+        Invoke(nameof(Remove), 0f);
         return grown;
     }
+
+    private void Remove() => ZNetScene.instance.Destroy(gameObject);
 }
 
 public class Smelter : MonoBehaviour
