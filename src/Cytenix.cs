@@ -953,6 +953,11 @@ namespace GalveNor
 
         internal void DropResources()
         {
+            foreach (KeyValuePair<ChimeType, GameObject> chime in PerkConfig.s_chimePrefabMap)
+            {
+                if (HasChime(chime.Key))
+                    Instantiate(chime.Value, transform.position, Quaternion.identity);
+            }
         }
 
         [HarmonyLib.HarmonyPatch(typeof(ZDOMan), "Load")]
