@@ -43,9 +43,11 @@ public static class TestWorld
     {
         Cytenix cytenix = PlaceSkyla(creator, position);
         Assert.True(cytenix.Interact(creator, false, false));
+        int powerUpTime = CytenixConfig.s_cytenixPowerUpTime.Value;
         CytenixConfig.s_cytenixPowerUpTime.Value = 10;
         while (cytenix.GetCytenixPower() < power)
             Frame.Tick(0.25f);
+        CytenixConfig.s_cytenixPowerUpTime.Value = powerUpTime;
         return cytenix;
     }
 }
