@@ -43,8 +43,12 @@ public static class GameHost
         return c;
     }
 
-    public static void StartWorld(params GameObject[] items)
+    public static void StartWorld(params GameObject[] items) => StartWorld((ZPackage)null, items);
+
+    // A saved world (the ZDOs a ZDOMan.Save wrote) is loaded as the game loads one; null starts a new world.
+    public static void StartWorld(ZPackage savedWorld, params GameObject[] items)
     {
+        ZPackage world = savedWorld ?? new ZDOMan().Save();
         SceneObject<ZNet>("_ZNet");
         s_hammer = MakeItem("Hammer", "$item_hammer", 1);
         s_hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = AssetBundle.CreatePrefab("_HammerPieceTable").AddComponent<PieceTable>();
@@ -61,7 +65,7 @@ public static class GameHost
         });
         SceneObject<ZoneSystem>("_ZoneSystem");
         SceneObject<EnvMan>("_EnvMan");
-        ZDOMan.instance.Load(new ZDOMan().Save());
+        ZDOMan.instance.Load(world);
     }
 
     public static Player SpawnPlayer(long playerID, string name, Vector3 position, bool local)

@@ -8,12 +8,18 @@ public static class TestWorld
 {
     public static readonly string ConfigPath = GameHost.TempConfigPath();
     public static readonly Player Local;
+    // In the saved world the test world loads: a Skýla of player 7007 whose radius went NaN.
+    public static readonly ZDOID SavedSkyla;
     private static float s_nextSpot = 1000f;
 
     static TestWorld()
     {
         GameHost.LoadPlugin(ConfigPath);
-        GameHost.StartWorld();
+        ZDO saved = new ZDOMan().CreateNewZDO(new Vector3(0f, 0f, -50000f), Cytenix.s_prefabName.GetStableHashCode());
+        saved.Set(Cytenix.c_zdoPieceCreator, 7007L);
+        saved.Set(Cytenix.c_zdoCytenixRadius, float.NaN);
+        SavedSkyla = saved.m_uid;
+        GameHost.StartWorld(ZDOMan.instance.Save());
         Local = GameHost.SpawnPlayer(42L, "Local", Vector3.zero, true);
         Frame.Tick();
     }

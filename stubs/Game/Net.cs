@@ -360,6 +360,9 @@ public class ZNet : MonoBehaviour
         m_peers.Add(peer);
         PeerConnected?.Invoke(peer);
     }
+
+    // The peer leaves.
+    public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
 }
 
 public class ZRoutedRpc
