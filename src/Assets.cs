@@ -25,6 +25,7 @@ namespace GalveNor
     private static string s_deactivateFX = "sfx_cytenix_deactivate";
 
     private static GameObject s_balmyPrefab;
+    private static Transform s_prefabHolder;
 
     private static readonly AddedChime[] s_addedChimes = new AddedChime[]
     {
@@ -222,13 +223,11 @@ namespace GalveNor
           return;
         }
 
-        // The clone lives outside any scene and is inactive, so it survives scene loads and no
-        // Awake runs on it.
-        GameObject clone = UnityEngine.Object.Instantiate(donor);
+        // The clone sits under an inactive holder that survives scene loads, so no Awake runs on
+        // it while the items spawned from it come out active.
+        GameObject clone = UnityEngine.Object.Instantiate(donor, PrefabHolder());
         clone.name = "Cytenix_Chime_Balmy";
-        UnityEngine.Object.DontDestroyOnLoad(clone);
         clone.hideFlags = HideFlags.HideAndDontSave;
-        clone.SetActive(false);
 
         ItemDrop cloneDrop = clone.GetComponent<ItemDrop>();
         if (cloneDrop == null || cloneDrop.m_itemData?.m_shared == null)
@@ -324,11 +323,9 @@ namespace GalveNor
         return null;
       }
 
-      GameObject clone = UnityEngine.Object.Instantiate(donor);
+      GameObject clone = UnityEngine.Object.Instantiate(donor, PrefabHolder());
       clone.name = spec.PrefabName;
-      UnityEngine.Object.DontDestroyOnLoad(clone);
       clone.hideFlags = HideFlags.HideAndDontSave;
-      clone.SetActive(false);
 
       ItemDrop cloneDrop = clone.GetComponent<ItemDrop>();
       if (cloneDrop == null || cloneDrop.m_itemData?.m_shared == null)
@@ -361,6 +358,18 @@ namespace GalveNor
       EnsureAddedUtilityChimes(db, itemByHash);
       MethodInfo updateMethod = AccessTools.DeclaredMethod(typeof(ObjectDB), "UpdateRegisters");
       updateMethod?.Invoke(db, null);
+    }
+
+    // Inactive parent of the synthesized chime prefabs, kept across scene loads.
+    private static Transform PrefabHolder()
+    {
+      if (s_prefabHolder == null)
+      {
+        s_prefabHolder = new GameObject("Cytenix_Prefabs").transform;
+        s_prefabHolder.gameObject.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(s_prefabHolder.gameObject);
+      }
+      return s_prefabHolder;
     }
 
     private static bool TryMatchChimeByPrefabName(string prefabName, out ChimeType chime)

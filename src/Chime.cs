@@ -18,7 +18,7 @@ namespace GalveNor
         {
             // A second call on the same prefab does nothing, so repeated registration does not
             // stack components.
-            if (prefab == null || prefab.GetComponentInChildren<Chime>() != null)
+            if (prefab == null || prefab.GetComponentInChildren<Chime>(true) != null)
                 return;
 
             GameObject target = prefab;
