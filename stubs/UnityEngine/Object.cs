@@ -74,12 +74,12 @@ namespace UnityEngine
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             GameObject clone = source.CloneTree(map);
             clone.name = source.name + "(Clone)";
-            if (parent != null) clone.transform.SetParent(parent, false);
-            if (position.HasValue) clone.transform.position = position.Value;
-            if (rotation.HasValue) clone.transform.rotation = rotation.Value;
             foreach (var pair in map.ToList())
                 if (pair.Value is Component c)
                     Serializer.CopyFields(pair.Key, c, map);
+            if (parent != null) clone.transform.SetParent(parent, false);
+            if (position.HasValue) clone.transform.position = position.Value;
+            if (rotation.HasValue) clone.transform.rotation = rotation.Value;
             clone.EnterWorld();
             return original is GameObject ? clone : (Object)map[original];
         }
