@@ -200,13 +200,16 @@ public class Plant : MonoBehaviour
 
     public float GetGrowTime() => m_growTime;
 
-    // The plant becomes its grown pickable.
+    // The plant becomes its grown pickable; the plant itself goes on the next frame, as the
+    // engine's Destroy takes effect at the end of the frame, so it is still there when Grow returns.
     public GameObject Grow()
     {
         GameObject grown = Instantiate(m_grownPrefabs[0], transform.position, transform.rotation);
-        ZNetScene.instance.Destroy(gameObject);
+        Invoke(nameof(RemoveGrown), 0f);
         return grown;
     }
+
+    private void RemoveGrown() => ZNetScene.instance.Destroy(gameObject);
 }
 
 public class Smelter : MonoBehaviour
