@@ -13,7 +13,7 @@ public class LoadTests
         Assert.NotNull(TestWorld.Local);
         var sections = new Dictionary<string, Dictionary<string, string>>();
         Dictionary<string, string> current = null;
-        foreach (string line in File.ReadAllLines(Path.Combine(TestWorld.ConfigPath, "GalveNor.cfg")))
+        foreach (string line in TestWorld.ConfigAtLoad)
         {
             if (line.StartsWith("["))
                 sections[line.Trim('[', ']')] = current = new Dictionary<string, string>();

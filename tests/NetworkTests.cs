@@ -61,7 +61,7 @@ public class NetworkTests
             CytenixConfig.s_totalCytenixAreaLimit.Value = 5000f;
             server = Join(9009L, "76561198000000009", host);
             ZRoutedRpc.RoutedRPCData sent = Rpc.m_outbox.Last(d => d.m_targetPeerID == server.m_uid);
-            CytenixConfig.s_totalCytenixAreaLimit.Value = 9600f;
+            CytenixConfig.s_totalCytenixAreaLimit.Value = TestWorld.AreaLimit;
 
             // This process now plays a client of that server.
             ZNet.instance.m_isServer = false;
@@ -76,7 +76,7 @@ public class NetworkTests
         finally
         {
             ZNet.instance.m_isServer = true;
-            CytenixConfig.s_totalCytenixAreaLimit.Value = 9600f;
+            CytenixConfig.s_totalCytenixAreaLimit.Value = TestWorld.AreaLimit;
             CytenixConfig.s_logGuiLayout.Value = false;
             if (server != null)
                 ZNet.instance.RemovePeer(server);
@@ -151,7 +151,7 @@ public class NetworkTests
         }
         finally
         {
-            CytenixConfig.s_totalCytenixAreaLimit.Value = 9600f;
+            CytenixConfig.s_totalCytenixAreaLimit.Value = TestWorld.AreaLimit;
             ZNet.instance.RemovePeer(peer);
             Remove(own, stranger);
             TestWorld.Local.OnRespawn();
@@ -194,7 +194,7 @@ public class NetworkTests
         finally
         {
             CytenixConfig.s_maxSingleCytenixRadius.Value = 32f;
-            CytenixConfig.s_totalCytenixAreaLimit.Value = 9600f;
+            CytenixConfig.s_totalCytenixAreaLimit.Value = TestWorld.AreaLimit;
             Remove(own, mine, foreign, neighbour);
             Object.Destroy(open.gameObject);
             Object.Destroy(noBuild.gameObject);

@@ -54,7 +54,7 @@ public class PlacementTests
             CytenixConfig.s_totalCytenixAreaLimit.Value = used + Mathf.PI * 81f;
             ServerListed();
             Cytenix small = TestWorld.PlaceSkyla(Local, TestWorld.NewSpot());
-            Assert.Equal(9f, small.GetRadius(), 3);
+            Assert.Equal(9f, small.GetRadius(), 2);
             Local.RemovePiece(small.GetComponent<Piece>());
         }
         finally

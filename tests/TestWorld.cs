@@ -11,10 +11,17 @@ public static class TestWorld
     // In the saved world the test world loads: a Skýla of player 7007 whose radius went NaN.
     public static readonly ZDOID SavedSkyla;
     private static float s_nextSpot = 1000f;
+    // Many tests place Skýlas as the local player: a budget that doesn't run out keeps their radius.
+    public const float AreaLimit = 1e6f;
+
+    // GalveNor.cfg as the plug-in wrote it on load, before any test changed a setting.
+    public static readonly string[] ConfigAtLoad;
 
     static TestWorld()
     {
         GameHost.LoadPlugin(ConfigPath);
+        ConfigAtLoad = System.IO.File.ReadAllLines(System.IO.Path.Combine(ConfigPath, "GalveNor.cfg"));
+        CytenixConfig.s_totalCytenixAreaLimit.Value = AreaLimit;
         ZDO saved = new ZDOMan().CreateNewZDO(new Vector3(0f, 0f, -50000f), Cytenix.s_prefabName.GetStableHashCode());
         saved.Set(Cytenix.c_zdoPieceCreator, 7007L);
         saved.Set(Cytenix.c_zdoCytenixRadius, float.NaN);
