@@ -16,6 +16,8 @@ namespace GalveNor
         const string ModVer = "0.8.0";
 
         private Harmony _harmony;
+        // Held for the plug-in's lifetime; an unreferenced watcher may be collected and stop raising events.
+        private FileSystemWatcher _watcher;
 
         internal static ManualLogSource Log;
 
@@ -59,6 +61,7 @@ namespace GalveNor
             // touched.
             watcher.SynchronizingObject = BepInEx.ThreadingHelper.SynchronizingObject;
             watcher.EnableRaisingEvents = true;
+            _watcher = watcher;
         }
 
         private void ReadConfigValues(object sender, FileSystemEventArgs e)
