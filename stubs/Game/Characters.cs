@@ -18,7 +18,6 @@ public class MessageHud : MonoBehaviour
 public class HitData
 {
     public float m_damage;
-    public Vector3 m_point;
     public ZDOID m_attacker;
     private Character m_attackerCharacter;
 
@@ -94,7 +93,6 @@ public class SEMan
     }
 
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(se => se.NameHash() == nameHash);
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
 }
 
 public class Character : MonoBehaviour

@@ -112,7 +112,6 @@ public class ZPackage
     }
 
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
     public int Size() => (int)m_stream.Length;
 
     internal void WriteParam(object value)
@@ -191,7 +190,6 @@ public class ZDO
     public void Set(string name, string value) => SetValue(name, value);
 
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) => m_position = pos;
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public long GetOwner() => m_owner;

@@ -213,7 +213,6 @@ public class CircleProjector : MonoBehaviour
 
 public class ZSFX : MonoBehaviour
 {
-    public bool m_playOnAwake = true;
     private AudioSource m_audioSource;
 
     private void Awake()

@@ -100,7 +100,6 @@ public class ArmorStand : MonoBehaviour
 public class Beehive : MonoBehaviour
 {
     public int m_honey = 2;
-    public ItemDrop m_honeyItem;
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {

@@ -82,7 +82,7 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
-    public enum KeyCode { None, E, Escape, LeftShift, RightShift, LeftControl, RightControl, LeftAlt, RightAlt }
+    public enum KeyCode { None, Escape, LeftShift, RightShift, LeftControl, RightControl }
 
     public static class ColorUtility
     {
@@ -101,7 +101,6 @@ namespace UnityEngine
         private readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
 
         public void SetColor(string name, Color value) => m_colors[name] = value;
-        public Color GetColor(string name) => m_colors.TryGetValue(name, out Color c) ? c : default;
     }
 
     public class Renderer : Component
@@ -159,12 +158,6 @@ namespace UnityEngine
             m_playing = true;
             timeSamples = clip != null && !loop && at >= clip.samples ? 0 : at;
         }
-
-        public void Stop()
-        {
-            m_playing = false;
-            m_samples = 0;
-        }
     }
 }
 
@@ -172,9 +165,5 @@ namespace UnityEngine.Assertions
 {
     public static class Assert
     {
-        public static void IsTrue(bool condition, string message = null)
-        {
-            if (!condition) Debug.LogError("Assertion failed. " + message);
-        }
     }
 }

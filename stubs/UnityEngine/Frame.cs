@@ -13,8 +13,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
         public static int frameCount { get; internal set; }
     }
 
@@ -51,8 +49,6 @@ namespace UnityEngine
         internal static void Cancel(MonoBehaviour target, string method) =>
             s_scheduled.RemoveAll(s => ReferenceEquals(s.Target, target) && (method == null || s.Method == method));
 
-        internal static bool IsScheduled(MonoBehaviour target, string method) =>
-            s_scheduled.Any(s => ReferenceEquals(s.Target, target) && s.Method == method);
 
         /// <summary>One frame of dt seconds.</summary>
         public static void Tick(float dt = 0.02f)

@@ -189,7 +189,6 @@ namespace UnityEngine
         public bool activeInHierarchy => m_activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isInWorld => m_inWorld;
 
         public void SetActive(bool value)
         {
@@ -377,6 +376,5 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) => Frame.Schedule(this, methodName, time, -1f);
         public void CancelInvoke() => Frame.Cancel(this, null);
         public void CancelInvoke(string methodName) => Frame.Cancel(this, methodName);
-        public bool IsInvoking(string methodName) => Frame.IsScheduled(this, methodName);
     }
 }

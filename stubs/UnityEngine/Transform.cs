@@ -34,8 +34,6 @@ namespace UnityEngine
             set => localRotation = value;
         }
 
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -56,14 +54,7 @@ namespace UnityEngine
             m_parent.m_children.Add(this);
         }
 
-        public void SetAsFirstSibling()
-        {
-            if (m_parent == null) return;
-            m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(0, this);
-        }
 
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
 
         public bool IsChildOf(Transform parent)
         {

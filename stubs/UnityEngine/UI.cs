@@ -125,13 +125,11 @@ namespace UnityEngine.UI
         public class SliderEvent : UnityEvent<float> { }
 
         [SerializeField] private float m_minValue, m_maxValue = 1f, m_value;
-        [SerializeField] private bool m_wholeNumbers;
         [field: SerializeField] public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
-        // Changing the range or rounding re-clamps the value silently; only a user change notifies.
+        // Changing the range re-clamps the value silently; only a user change notifies.
         public float minValue { get => m_minValue; set { m_minValue = value; m_value = Clamp(m_value); } }
         public float maxValue { get => m_maxValue; set { m_maxValue = value; m_value = Clamp(m_value); } }
-        public bool wholeNumbers { get => m_wholeNumbers; set { m_wholeNumbers = value; m_value = Clamp(m_value); } }
         public float value { get => m_value; set => Set(value, true); }
 
         public void SetValueWithoutNotify(float input) => Set(input, false);
@@ -144,11 +142,7 @@ namespace UnityEngine.UI
             if (notify) onValueChanged.Invoke(v);
         }
 
-        private float Clamp(float v)
-        {
-            v = Mathf.Clamp(v, m_minValue, m_maxValue);
-            return m_wholeNumbers ? (float)Math.Round(v) : v;
-        }
+        private float Clamp(float v) => Mathf.Clamp(v, m_minValue, m_maxValue);
     }
 
     public abstract class LayoutGroup : MonoBehaviour { }
