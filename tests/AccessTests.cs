@@ -16,15 +16,6 @@ public class AccessTests
 
     private static Player Stranger(Vector3 pos, string name = null) => GameHost.SpawnPlayer(++s_nextId, name ?? "P" + s_nextId, pos, false);
 
-    private static T Make<T>(Vector3 pos, Transform parent = null) where T : Component
-    {
-        var go = new GameObject(typeof(T).Name);
-        go.transform.position = pos;
-        go.transform.SetParent(parent);
-        go.AddComponent<ZNetView>();
-        return go.AddComponent<T>();
-    }
-
     // A fresh Skýla with every public setting off (as its config window stores them).
     private static Cytenix PrivateSkyla(Vector3 spot, Player creator = null)
     {
@@ -59,29 +50,29 @@ public class AccessTests
     // Each interaction on a fresh object at `at`; true when its effect happened.
     private static readonly (string name, Func<Player, Vector3, bool> act)[] s_acts =
     {
-        ("door", (p, at) => { var d = Make<Door>(at); d.Interact(p, false, false); return d.m_state == 1; }),
-        ("container", (p, at) => { var c = Make<Container>(at); c.Interact(p, false, false); return c.m_inUse; }),
-        ("sign", (p, at) => { var s = Make<Sign>(at); s.Interact(p, false, false); return s.m_editing; }),
-        ("portal", (p, at) => { var t = Make<TeleportWorld>(at); t.Interact(p, false, false); return t.m_lastTraveller == p; }),
-        ("itemstand", (p, at) => { var s = Make<ItemStand>(at); s.m_item = Wood.GetComponent<ItemDrop>().m_itemData; s.Interact(p, false, false); return s.m_item == null; }),
-        ("armorstand", (p, at) => { var s = Make<ArmorStand>(at); p.GetInventory().AddItem(Wood, 1); return s.UseItem(null, p, p.GetInventory().GetItem("$item_wood")) && s.m_slots.Count == 1; }),
-        ("beehive", (p, at) => { var b = Make<Beehive>(at); b.Interact(p, false, false); return b.m_honey == 1; }),
-        ("fermenter", (p, at) => { var f = Make<Fermenter>(at); f.Interact(p, false, false); return f.m_tapped; }),
+        ("door", (p, at) => { var d = TestWorld.Spawn<Door>(at); d.Interact(p, false, false); return d.m_state == 1; }),
+        ("container", (p, at) => { var c = TestWorld.Spawn<Container>(at); c.Interact(p, false, false); return c.m_inUse; }),
+        ("sign", (p, at) => { var s = TestWorld.Spawn<Sign>(at); s.Interact(p, false, false); return s.m_editing; }),
+        ("portal", (p, at) => { var t = TestWorld.Spawn<TeleportWorld>(at); t.Interact(p, false, false); return t.m_lastTraveller == p; }),
+        ("itemstand", (p, at) => { var s = TestWorld.Spawn<ItemStand>(at); s.m_item = Wood.GetComponent<ItemDrop>().m_itemData; s.Interact(p, false, false); return s.m_item == null; }),
+        ("armorstand", (p, at) => { var s = TestWorld.Spawn<ArmorStand>(at); p.GetInventory().AddItem(Wood, 1); return s.UseItem(null, p, p.GetInventory().GetItem("$item_wood")) && s.m_slots.Count == 1; }),
+        ("beehive", (p, at) => { var b = TestWorld.Spawn<Beehive>(at); b.Interact(p, false, false); return b.m_honey == 1; }),
+        ("fermenter", (p, at) => { var f = TestWorld.Spawn<Fermenter>(at); f.Interact(p, false, false); return f.m_tapped; }),
         ("smelter output", (p, at) =>
         {
-            var s = Make<Smelter>(at);
+            var s = TestWorld.Spawn<Smelter>(at);
             s.m_conversion.Add(new Smelter.ItemConversion { m_from = Wood.GetComponent<ItemDrop>(), m_to = Stone.GetComponent<ItemDrop>() });
             s.GetComponent<ZNetView>().GetZDO().Set("fuel", 1f);
             s.UpdateSmelter(1f, "Wood", 1f);
             GameObject output = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Single(d => d.transform.position == at).gameObject;
             return p.Pickup(output) && output == null;
         }),
-        ("removal", (p, at) => { var piece = Make<Piece>(at); p.RemovePiece(piece); return piece == null; }),
-        ("piece", (p, at) => Hit(Make<WearNTear>(at), p) > 0f),
-        ("tree", (p, at) => Hit(Make<TreeBase>(at), p) > 0f),
-        ("rock", (p, at) => Hit(Make<MineRock>(at), p) > 0f),
-        ("rock5", (p, at) => Hit(Make<MineRock5>(at), p) > 0f),
-        ("destructible", (p, at) => Hit(Make<Destructible>(at), p) > 0f),
+        ("removal", (p, at) => { var piece = TestWorld.Spawn<Piece>(at); p.RemovePiece(piece); return piece == null; }),
+        ("piece", (p, at) => Hit(TestWorld.Spawn<WearNTear>(at), p) > 0f),
+        ("tree", (p, at) => Hit(TestWorld.Spawn<TreeBase>(at), p) > 0f),
+        ("rock", (p, at) => Hit(TestWorld.Spawn<MineRock>(at), p) > 0f),
+        ("rock5", (p, at) => Hit(TestWorld.Spawn<MineRock5>(at), p) > 0f),
+        ("destructible", (p, at) => Hit(TestWorld.Spawn<Destructible>(at), p) > 0f),
         ("terrain", (p, at) => Attack.SpawnOnHitTerrain(at, new GameObject("dig"), p) != null),
         ("autopickup", (p, at) =>
         {
@@ -131,36 +122,36 @@ public class AccessTests
         Player stranger = Stranger(spot), owner = Stranger(spot);
         try
         {
-            Container tomb = Make<Container>(spot);
+            Container tomb = TestWorld.Spawn<Container>(spot);
             tomb.gameObject.AddComponent<TombStone>();
             Assert.True(tomb.Interact(stranger, false, false) && tomb.m_inUse);
 
-            Vagon cart = Make<Vagon>(spot);
+            Vagon cart = TestWorld.Spawn<Vagon>(spot);
             cart.gameObject.AddComponent<Piece>().SetCreator(owner.GetPlayerID());
             Assert.False(cart.Interact(stranger, false, false));
             Assert.True(cart.Interact(owner, false, false) && cart.m_attachedTo == owner);
 
-            Ship ship = Make<Ship>(spot);
+            Ship ship = TestWorld.Spawn<Ship>(spot);
             ship.gameObject.AddComponent<Piece>().SetCreator(owner.GetPlayerID());
-            ShipControlls helm = Make<ShipControlls>(spot, ship.transform);
+            ShipControlls helm = TestWorld.Spawn<ShipControlls>(spot, ship.transform);
             helm.m_ship = ship;
-            Container hold = Make<Container>(spot, ship.transform);
+            Container hold = TestWorld.Spawn<Container>(spot, ship.transform);
             Assert.False(helm.Interact(stranger, false, false) || hold.Interact(stranger, false, false));
             Assert.True(helm.Interact(owner, false, false) && ship.m_controller == owner);
             SetPublic(skyla, true, "public_use_ship");
             Assert.True(hold.Interact(stranger, false, false) && hold.m_inUse);
 
             // Wild berries and loose stones stay free; a grown crop is guarded.
-            Pickable berries = Make<Pickable>(spot);
+            Pickable berries = TestWorld.Spawn<Pickable>(spot);
             berries.m_itemPrefab = Wood;
             Assert.True(berries.Interact(stranger, false, false) && berries.m_picked);
-            PickableItem stone = Make<PickableItem>(spot);
+            PickableItem stone = TestWorld.Spawn<PickableItem>(spot);
             stone.m_itemPrefab = Stone.GetComponent<ItemDrop>();
             Assert.True(stone.Interact(stranger, false, false) && stone == null);
             GameObject loose = UnityEngine.Object.Instantiate(Stone, spot, Quaternion.identity);
             Assert.True(stranger.Pickup(loose) && loose == null);
 
-            Plant plant = Make<Plant>(spot);
+            Plant plant = TestWorld.Spawn<Plant>(spot);
             plant.m_grownPrefabs = new[] { AssetBundle.CreatePrefab("Crop") };
             plant.m_grownPrefabs[0].AddComponent<ZNetView>();
             plant.m_grownPrefabs[0].AddComponent<Pickable>().m_itemPrefab = Wood;
@@ -182,7 +173,7 @@ public class AccessTests
         Cytenix skyla = PrivateSkyla(spot);
         Player near = Stranger(spot + new Vector3(10f, 0f, 0f), "Near"), far = Stranger(spot + new Vector3(12.5f, 0f, 0f), "Far");
         TestWorld.Local.transform.position = spot;
-        Func<Player, bool> opens = p => { var d = Make<Door>(spot); d.Interact(p, false, false); return d.m_state == 1; };
+        Func<Player, bool> opens = p => { var d = TestWorld.Spawn<Door>(spot); d.Interact(p, false, false); return d.m_state == 1; };
         Func<Player, string> ctrlE = p => { Assert.True(skyla.Interact(p, false, false)); return p.m_lastMessage; };
         try
         {
@@ -210,17 +201,11 @@ public class AccessTests
     // A creature's hit on a piece, tree, rock, multi-part rock, destructible and bird at `at`: the damage each took.
     private static float[] CreatureHits(Vector3 at)
     {
-        Destructible bird = Make<Destructible>(at);
+        Destructible bird = TestWorld.Spawn<Destructible>(at);
         bird.gameObject.AddComponent<RandomFlyingBird>();
-        Component[] targets = { Make<WearNTear>(at), Make<TreeBase>(at), Make<MineRock>(at), Make<MineRock5>(at), Make<Destructible>(at), bird };
-        Character creature = Make<Character>(at);
+        Component[] targets = { TestWorld.Spawn<WearNTear>(at), TestWorld.Spawn<TreeBase>(at), TestWorld.Spawn<MineRock>(at), TestWorld.Spawn<MineRock5>(at), TestWorld.Spawn<Destructible>(at), bird };
+        Character creature = TestWorld.Spawn<Character>(at);
         return targets.Select(t => Hit(t, creature)).ToArray();
-    }
-
-    private static void ChargeTo(Cytenix skyla, float power)
-    {
-        while (skyla.GetCytenixPower() < power)
-            Frame.Tick(0.25f);
     }
 
     [Fact]
@@ -230,12 +215,12 @@ public class AccessTests
         Cytenix skyla = TestWorld.ChargedSkyla(TestWorld.Local, spot, 0.5f);
         float left = 100f * (1f - skyla.GetCytenixPower());
         Assert.Equal(new[] { left, left, left, left, left, 100f }, CreatureHits(spot + new Vector3(3f, 0f, 0f)));
-        ChargeTo(skyla, 1f);
+        TestWorld.ChargeTo(skyla, 1f);
         Assert.Equal(new[] { 0f, 0f, 0f, 0f, 0f, 100f }, CreatureHits(spot + new Vector3(-3f, 0f, 0f)));
 
         // A weaker Skýla inside the full one: its own block takes the hit by its own power.
         Cytenix weak = TestWorld.ChargedSkyla(TestWorld.Local, spot + new Vector3(4f, 0f, 0f), 0.3f);
-        Assert.Equal(100f * (1f - weak.GetCytenixPower()), Hit(weak.GetComponent<WearNTear>(), Make<Character>(spot)), 3);
+        Assert.Equal(100f * (1f - weak.GetCytenixPower()), Hit(weak.GetComponent<WearNTear>(), TestWorld.Spawn<Character>(spot)), 3);
         Assert.Equal(1f, Cytenix.FindMaxCytenixPower(weak.transform.position));
     }
 
@@ -250,7 +235,7 @@ public class AccessTests
         boar.AddComponent<Character>();
         Func<Vector3, int> spawned = at =>
         {
-            var (spawner, area, system) = (Make<CreatureSpawner>(at), Make<SpawnArea>(at), Make<SpawnSystem>(at));
+            var (spawner, area, system) = (TestWorld.Spawn<CreatureSpawner>(at), TestWorld.Spawn<SpawnArea>(at), TestWorld.Spawn<SpawnSystem>(at));
             spawner.m_creaturePrefab = area.m_prefab = system.m_prefab = boar;
             spawner.Spawn();
             area.SpawnOne();
@@ -263,8 +248,8 @@ public class AccessTests
             // Fuel burned in the same frames by a fire at power 0.5 and by one outside.
             CytenixConfig.s_cytenixPowerUpTime.Value = 1000000;
             float power = skyla.GetCytenixPower();
-            Fireplace inside = Make<Fireplace>(spot + new Vector3(2f, 0f, 0f));
-            Fireplace outside = Make<Fireplace>(spot + new Vector3(100f, 0f, 0f));
+            Fireplace inside = TestWorld.Spawn<Fireplace>(spot + new Vector3(2f, 0f, 0f));
+            Fireplace outside = TestWorld.Spawn<Fireplace>(spot + new Vector3(100f, 0f, 0f));
             foreach (Fireplace fire in new[] { inside, outside })
                 fire.GetComponent<ZNetView>().GetZDO().Set("fuel", 5f);
             Frame.Run(4.5f, 0.25f);
@@ -272,9 +257,9 @@ public class AccessTests
             Assert.Equal(5f - (5f - fuel(outside)) * (1f - power), fuel(inside), 3);
 
             CytenixConfig.s_cytenixPowerUpTime.Value = 100;
-            ChargeTo(skyla, 0.98f);
+            TestWorld.ChargeTo(skyla, 0.98f);
             Assert.Equal(3, spawned(spot + new Vector3(0f, 0f, 3f)));
-            ChargeTo(skyla, 0.99f);
+            TestWorld.ChargeTo(skyla, 0.99f);
             Assert.Equal(0, spawned(spot + new Vector3(0f, 0f, -3f)));
             Frame.Run(2.5f, 0.25f);
             Assert.Equal(inside.m_maxFuel, fuel(inside));

@@ -38,18 +38,6 @@ public class ChimeTests
         return skyla;
     }
 
-    // A scene object with its ZNetView, awake at the position.
-    private static T Spawn<T>(Vector3 pos) where T : Component
-    {
-        var go = new GameObject(typeof(T).Name);
-        go.SetActive(false);
-        go.transform.position = pos;
-        go.AddComponent<ZNetView>();
-        T c = go.AddComponent<T>();
-        go.SetActive(true);
-        return c;
-    }
-
     private static StatusEffect Effect(string name)
     {
         var se = ScriptableObject.CreateInstance<StatusEffect>();
@@ -63,14 +51,14 @@ public class ChimeTests
     private static string Effects(Vector3 p, Player visitor)
     {
         var shown = new List<string>();
-        Plant plant = Spawn<Plant>(p);
+        Plant plant = TestWorld.Spawn<Plant>(p);
         if (plant.GetGrowTime() < plant.m_growTime) shown.Add("Fertility");
-        CookingStation cook = Spawn<CookingStation>(p);
+        CookingStation cook = TestWorld.Spawn<CookingStation>(p);
         Zdo(cook).Set("fuel", 10f);
         typeof(CookingStation).GetMethod("UpdateFuel", Private).Invoke(cook, new object[] { 10f });
         if (cook.GetFuel() > 9f) shown.Add("Hearth");
         if (SE_Rested.CalculateComfortLevel(false, p) > 1) shown.Add("Comfort");
-        Smelter smelter = Spawn<Smelter>(p);
+        Smelter smelter = TestWorld.Spawn<Smelter>(p);
         Zdo(smelter).Set("fuel", 10f);
         smelter.UpdateSmelter(1f, "", 100f);
         if (Zdo(smelter).GetFloat("fuel") > 9f) shown.Add("Industry");
@@ -79,7 +67,7 @@ public class ChimeTests
         visitor.UseStamina(10f);
         if (visitor.m_stamina > 90f) shown.Add("Vigour");
         if (new SEMan(visitor).AddStatusEffect(Effect("Cold")) == null) shown.Add("Warmth");
-        Fireplace fire = Spawn<Fireplace>(p);
+        Fireplace fire = TestWorld.Spawn<Fireplace>(p);
         UpdateFire(fire);
         if (fire.m_infiniteFuel) shown.Add("Embers");
         foreach (Component c in new Component[] { plant, cook, smelter, fire })
@@ -159,7 +147,7 @@ public class ChimeTests
         crop.AddComponent<Pickable>().m_itemPrefab = GameHost.s_objectDB.GetItemPrefab("Wood");
         Pickable Grow(Vector3 p)
         {
-            Plant plant = Spawn<Plant>(p);
+            Plant plant = TestWorld.Spawn<Plant>(p);
             plant.m_grownPrefabs = new[] { crop };
             return plant.Grow().GetComponent<Pickable>();
         }
@@ -169,14 +157,14 @@ public class ChimeTests
         Pickable grown = Grow(spot);
         Random.InitState(seed);
         Pickable far = Grow(spot + new Vector3(100f, 0f, 0f));
-        Assert.Equal(3200f, Spawn<Plant>(spot).GetGrowTime());
+        Assert.Equal(3200f, TestWorld.Spawn<Plant>(spot).GetGrowTime());
         Assert.True(Zdo(grown).GetBool(Cytenix.c_zdoProtectedPickable) && Zdo(far).GetBool(Cytenix.c_zdoProtectedPickable));
         Assert.Equal(0, Zdo(far).GetInt(Cytenix.c_zdoHarvestBonus));
         Assert.True(grown.Interact(TestWorld.Local, false, false));
         Assert.Equal(2, grown.m_amount);
 
         Rpc(skyla, "SetActiveUtilityChime", (int)CHIME_COOKING);
-        CookingStation cook = Spawn<CookingStation>(spot);
+        CookingStation cook = TestWorld.Spawn<CookingStation>(spot);
         cook.m_conversion.Add(new CookingStation.ItemConversion { m_from = GameHost.s_objectDB.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_cookTime = 20f });
         cook.SetSlot(0, "Wood", 10f, 1);
         cook.SetSlot(0, "Wood", 14f, 0);
@@ -192,7 +180,7 @@ public class ChimeTests
     {
         Vector3 spot = TestWorld.NewSpot();
         Cytenix skyla = ActiveSkyla(spot, "Industry", "Vigour", "Warmth");
-        Smelter smelter = Spawn<Smelter>(spot);
+        Smelter smelter = TestWorld.Spawn<Smelter>(spot);
         Zdo(smelter).Set("fuel", 10f);
         smelter.UpdateSmelter(1f, "", 100f);
         smelter.UpdateSmelter(1f, "", 100f);
@@ -205,7 +193,7 @@ public class ChimeTests
         try
         {
             Rpc(skyla, "SetActiveUtilityChime", (int)CHIME_VIGOUR);
-            Character wolf = Spawn<Character>(spot);
+            Character wolf = TestWorld.Spawn<Character>(spot);
             visitor.UseStamina(10f);
             Assert.Equal(92.5f, visitor.m_stamina);
             visitor.UseStamina(-10f);
@@ -239,7 +227,7 @@ public class ChimeTests
             Vector3 spot = TestWorld.NewSpot();
             Cytenix skyla = ActiveSkyla(spot, "Embers", "Comfort");
             Rpc(skyla, "SetActiveUtilityChime", (int)CHIME_EMBERS);
-            Fireplace fire = Spawn<Fireplace>(spot), torch = Spawn<Fireplace>(spot);
+            Fireplace fire = TestWorld.Spawn<Fireplace>(spot), torch = TestWorld.Spawn<Fireplace>(spot);
             torch.m_infiniteFuel = true;
             Zdo(fire).Set("fuel", 5f);
             Frame.Tick(2f);
@@ -300,7 +288,7 @@ public class ChimeTests
             env.m_debugEnv = "Rain";
             Assert.Equal("Rain", env.GetCurrentEnvironment());
             local.transform.position = Vector3.zero;
-            WearNTear piece = Spawn<WearNTear>(spot), exposed = Spawn<WearNTear>(spot + new Vector3(100f, 0f, 0f));
+            WearNTear piece = TestWorld.Spawn<WearNTear>(spot), exposed = TestWorld.Spawn<WearNTear>(spot + new Vector3(100f, 0f, 0f));
             Frame.Tick(61f);
             Rpc(skyla, "SetPublicSetting", (int)Cytenix.ActionType.PROTECTION_WEATHER, false);
             piece.UpdateWear();

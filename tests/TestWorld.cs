@@ -58,9 +58,27 @@ public static class TestWorld
         Assert.True(cytenix.Interact(creator, false, false));
         int powerUpTime = CytenixConfig.s_cytenixPowerUpTime.Value;
         CytenixConfig.s_cytenixPowerUpTime.Value = 10;
-        while (cytenix.GetCytenixPower() < power)
-            Frame.Tick(0.25f);
+        ChargeTo(cytenix, power);
         CytenixConfig.s_cytenixPowerUpTime.Value = powerUpTime;
         return cytenix;
+    }
+
+    public static void ChargeTo(Cytenix cytenix, float power)
+    {
+        while (cytenix.GetCytenixPower() < power)
+            Frame.Tick(0.25f);
+    }
+
+    // A scene object with its ZNetView at the position (under the parent, if any), awake as a whole.
+    public static T Spawn<T>(Vector3 pos, Transform parent = null) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        go.transform.position = pos;
+        go.transform.SetParent(parent);
+        go.AddComponent<ZNetView>();
+        T c = go.AddComponent<T>();
+        go.SetActive(true);
+        return c;
     }
 }
