@@ -286,14 +286,12 @@ public class ZDOMan
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {
-            ZDO zdo = Read(pkg);
+            ZDO zdo = ZDO.Read(pkg);
             zdo.SetOwner(GetSessionID());
             m_objectsByID[zdo.m_uid] = zdo;
             m_nextUid = Math.Max(m_nextUid, zdo.m_uid.ID + 1);
         }
     }
-
-    private static ZDO Read(ZPackage pkg) => ZDO.Read(pkg);
 }
 
 public interface ISocket
@@ -363,6 +361,20 @@ public class ZNet : MonoBehaviour
     public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
 }
 
+// The handlers registered under RPC names, each called with the sender and its parameters read back.
+internal class RpcTable
+{
+    private readonly Dictionary<int, Tuple<Type[], Action<long, object[]>>> m_handlers = new Dictionary<int, Tuple<Type[], Action<long, object[]>>>();
+
+    public void Add(string name, Type[] types, Action<long, object[]> f) => m_handlers[name.GetStableHashCode()] = Tuple.Create(types, f);
+
+    public void Invoke(ZRoutedRpc.RoutedRPCData data)
+    {
+        if (m_handlers.TryGetValue(data.m_methodName.GetStableHashCode(), out var f))
+            f.Item2(data.m_senderPeerID, f.Item1.Select(t => data.m_parameters.ReadParam(t)).ToArray());
+    }
+}
+
 public class ZRoutedRpc
 {
     public const long Everybody = 0L;
@@ -377,7 +389,7 @@ public class ZRoutedRpc
         public ZPackage m_parameters;
     }
 
-    private readonly Dictionary<int, Tuple<Type[], Action<long, object[]>>> m_functions = new Dictionary<int, Tuple<Type[], Action<long, object[]>>>();
+    private readonly RpcTable m_functions = new RpcTable();
     // Calls addressed to another peer, readable by a host.
     public readonly List<RoutedRPCData> m_outbox = new List<RoutedRPCData>();
 
@@ -386,12 +398,10 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    private void Add(string name, Type[] types, Action<long, object[]> f) => m_functions[name.GetStableHashCode()] = Tuple.Create(types, f);
-
-    public void Register(string name, Action<long> f) => Add(name, new Type[0], (s, a) => f(s));
-    public void Register<T>(string name, Action<long, T> f) => Add(name, new[] { typeof(T) }, (s, a) => f(s, (T)a[0]));
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, new[] { typeof(T), typeof(U) }, (s, a) => f(s, (T)a[0], (U)a[1]));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, new[] { typeof(T), typeof(U), typeof(V) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
+    public void Register(string name, Action<long> f) => m_functions.Add(name, new Type[0], (s, a) => f(s));
+    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name, new[] { typeof(T) }, (s, a) => f(s, (T)a[0]));
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name, new[] { typeof(T), typeof(U) }, (s, a) => f(s, (T)a[0], (U)a[1]));
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions.Add(name, new[] { typeof(T), typeof(U), typeof(V) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
         InvokeRoutedRPC(ZNet.instance == null || ZNet.instance.IsServer() ? ZNet.GetUID() : GetServerPeerID(), methodName, parameters);
@@ -435,15 +445,14 @@ public class ZRoutedRpc
             view?.HandleRoutedRPC(data);
             return;
         }
-        if (m_functions.TryGetValue(data.m_methodName.GetStableHashCode(), out var f))
-            f.Item2(data.m_senderPeerID, f.Item1.Select(t => data.m_parameters.ReadParam(t)).ToArray());
+        m_functions.Invoke(data);
     }
 }
 
 public class ZNetView : MonoBehaviour
 {
     private ZDO m_zdo;
-    private readonly Dictionary<int, Tuple<Type[], Action<long, object[]>>> m_functions = new Dictionary<int, Tuple<Type[], Action<long, object[]>>>();
+    private readonly RpcTable m_functions = new RpcTable();
 
     private void Awake()
     {
@@ -459,11 +468,9 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     internal void ResetZDO() => m_zdo = null;
 
-    private void Add(string name, Type[] types, Action<long, object[]> f) => m_functions[name.GetStableHashCode()] = Tuple.Create(types, f);
-
-    public void Register(string name, Action<long> f) => Add(name, new Type[0], (s, a) => f(s));
-    public void Register<T>(string name, Action<long, T> f) => Add(name, new[] { typeof(T) }, (s, a) => f(s, (T)a[0]));
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, new[] { typeof(T), typeof(U) }, (s, a) => f(s, (T)a[0], (U)a[1]));
+    public void Register(string name, Action<long> f) => m_functions.Add(name, new Type[0], (s, a) => f(s));
+    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name, new[] { typeof(T) }, (s, a) => f(s, (T)a[0]));
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name, new[] { typeof(T), typeof(U) }, (s, a) => f(s, (T)a[0], (U)a[1]));
 
     // To the ZDO's owner.
     public void InvokeRPC(string method, params object[] parameters) =>
@@ -474,7 +481,6 @@ public class ZNetView : MonoBehaviour
 
     internal void HandleRoutedRPC(ZRoutedRpc.RoutedRPCData data)
     {
-        if (m_functions.TryGetValue(data.m_methodName.GetStableHashCode(), out var f))
-            f.Item2(data.m_senderPeerID, f.Item1.Select(t => data.m_parameters.ReadParam(t)).ToArray());
+        m_functions.Invoke(data);
     }
 }
