@@ -247,21 +247,6 @@ namespace GalveNor
 
             LocalManager.AddCytenix(m_nview.GetZDO());
 
-            // The init flag makes this run once per ZDO, so a radius later set to 0 on purpose is
-            // not reset to the default on reload.
-            if (m_nview.IsOwner() && !m_nview.GetZDO().GetBool("CytenixRadiusInit", false))
-            {
-                if (m_nview.GetZDO().GetFloat(c_zdoCytenixRadius, 0f) <= 0)
-                {
-                    float max = LocalManager.GetMaxRadiusForCytenix(this);
-                    float radius = Mathf.Min(s_defaultCytenixRadius, max);
-                    // A fresh Skýla gets 15 or the manager's limit, whichever is smaller. For
-                    // example, a limit of 9 gives radius 9, and a negative limit gives 0.
-                    m_nview.GetZDO().Set(c_zdoCytenixRadius, Mathf.Max(0f, radius));
-                }
-                m_nview.GetZDO().Set("CytenixRadiusInit", true);
-            }
-
             if (m_nview.IsOwner() && !m_nview.GetZDO().GetBool("CytenixDefaultsInit", false))
             {
                 // Default public access settings are stored as flat ZDO bools so both
@@ -949,6 +934,21 @@ namespace GalveNor
                 return;
             m_nview.GetZDO().Set(c_zdoPieceCreator, creatorId);
             LocalManager.AddCytenix(m_nview.GetZDO());
+
+            // The init flag makes this run once per ZDO, so a radius later set to 0 on purpose is
+            // not reset to the default on reload.
+            if (m_nview.IsOwner() && !m_nview.GetZDO().GetBool("CytenixRadiusInit", false))
+            {
+                if (m_nview.GetZDO().GetFloat(c_zdoCytenixRadius, 0f) <= 0)
+                {
+                    float max = LocalManager.GetMaxRadiusForCytenix(this);
+                    float radius = Mathf.Min(s_defaultCytenixRadius, max);
+                    // A fresh Skýla gets 15 or the manager's limit, whichever is smaller. For
+                    // example, a limit of 9 gives radius 9, and a negative limit gives 0.
+                    m_nview.GetZDO().Set(c_zdoCytenixRadius, Mathf.Max(0f, radius));
+                }
+                m_nview.GetZDO().Set("CytenixRadiusInit", true);
+            }
         }
 
         internal void DropResources()

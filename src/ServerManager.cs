@@ -154,8 +154,7 @@ namespace GalveNor
       // Subtracting this shelter's own area counts only the other shelters, so resizing a shelter
       // does not count it twice.
       float additionalArea = Mathf.Max(0, (usedArea - (Mathf.PI * cur_radius * cur_radius)));
-      // This uses the global limit, not the per-account override from GetMaxAreaForPlayer.
-      float maxPossibleArea = CytenixConfig.TotalAreaLimit() - additionalArea;
+      float maxPossibleArea = GetMaxAreaForPlayer(GetSteamIDForPlayer(playerId)) - additionalArea;
 
       double maxRad = Math.Sqrt(Mathf.Max(0, maxPossibleArea) / (double)Mathf.PI);
       return Mathf.Min(CytenixConfig.MaxCytenixRadius(), (float)maxRad);
@@ -180,6 +179,19 @@ namespace GalveNor
       // Strips the six-character "Steam_" prefix so the result matches the ids in the override
       // file.
       return identifier.Substring(6);
+    }
+
+
+    private static string GetSteamIDForPlayer(long playerID)
+    {
+      foreach (ZNetPeer peer in ZNet.instance.GetPeers())
+      {
+        if (CytenixNet.ResolvePlayerId(peer.m_uid) == playerID)
+        {
+          return GetSteamIDForPeer(peer.m_uid);
+        }
+      }
+      return "<unknown>";
     }
 
 

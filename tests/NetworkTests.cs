@@ -94,6 +94,7 @@ public class NetworkTests
         File.WriteAllLines(overrides, new[] { "// steam id and total area", "76561198000000001 5 m2", "76561198000000002 300", "76561198000000001 1234" });
         Player character = GameHost.SpawnPlayer(7007L, "Peer", TestWorld.NewSpot(), false);
         ZNetPeer peer = Join(5001L, "76561198000000001", character);
+        Cytenix skyla = null;
         try
         {
             // Asking about another player still answers with the peer's own Skýlas.
@@ -105,12 +106,17 @@ public class NetworkTests
             Assert.Equal(1, ids.ReadInt());
             Assert.Equal(TestWorld.SavedSkyla, ids.ReadZDOID());
             Assert.Contains(new KeyValuePair<long, ZDOID>(peer.m_uid, TestWorld.SavedSkyla), ZDOMan.instance.m_forcedSends);
+
+            // The server holds the peer's own Skýla to its override limit.
+            skyla = TestWorld.PlaceSkyla(character, TestWorld.NewSpot());
+            Rpc.Deliver(peer.m_uid, skyla.GetComponent<ZNetView>().GetZDO().m_uid, "SetRadius", 31f);
+            Assert.Equal(Mathf.Sqrt(1234f / Mathf.PI), skyla.GetRadius(), 3);
         }
         finally
         {
             File.Delete(overrides);
             ZNet.instance.RemovePeer(peer);
-            Remove(character);
+            Remove(skyla, character);
         }
     }
 

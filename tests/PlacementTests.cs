@@ -48,6 +48,15 @@ public class PlacementTests
             Assert.Equal((int)PerkConfig.WeatherMode.WEATHER_NONE, cytenix.GetComponent<ZNetView>().GetZDO().GetInt(Cytenix.c_zdoWeatherMode, -1));
             Assert.False(cytenix.IsActive());
             Assert.Contains(Id(cytenix), ServerListed());
+            // The creator's own Skýla 20 m away leaves a new one its 15 m; another player's cuts it to 5.
+            Cytenix own = TestWorld.PlaceSkyla(Local, spot + new Vector3(20f, 0f, 0f));
+            Assert.Equal(15f, own.GetRadius());
+            Player stranger = Stranger(spot);
+            Cytenix foreign = TestWorld.PlaceSkyla(stranger, spot - new Vector3(20f, 0f, 0f));
+            Assert.Equal(5f, foreign.GetRadius(), 2);
+            stranger.RemovePiece(foreign.GetComponent<Piece>());
+            ZNetScene.instance.Destroy(stranger.gameObject);
+            Local.RemovePiece(own.GetComponent<Piece>());
             Local.RemovePiece(cytenix.GetComponent<Piece>());
 
             // With room for only a 9 m circle left, a fresh Skýla takes radius 9.
@@ -184,6 +193,7 @@ public class PlacementTests
     public void OnlyThePermittedRemoveItAndItsChimesDropAsItems()
     {
         Vector3 spot = TestWorld.NewSpot();
+        float remaining = LocalManager.GetRemainingArea();
         Cytenix cytenix = TestWorld.PlaceSkyla(Local, spot);
         Player stranger = Stranger(spot);
         try
@@ -203,6 +213,7 @@ public class PlacementTests
 
             Assert.True(Local.RemovePiece(piece));
             Assert.False(cytenix);
+            Assert.Equal(remaining, LocalManager.GetRemainingArea(), 1);
             List<string> drops = DropsAt(spot);
             Assert.Equal(new[] { "$item_stone", "$item_wood", "Chime of Fertility", "Snow Chime" }, drops.OrderBy(n => n, System.StringComparer.Ordinal));
             Assert.DoesNotContain(cytenix, Cytenix.s_localCytenixList);

@@ -63,6 +63,14 @@ public class WindowTests
             Assert.Equal("You are not permitted.", stranger.m_lastMessage);
             Assert.Null(Window);
 
+            // A budget that binds: room for √((limit − other Skýlas' area)/π) = 20 m.
+            float other = 0f;
+            foreach (Cytenix c in Cytenix.s_localCytenixList)
+                if (c != skyla && c.GetOwner() == TestWorld.Local.GetPlayerID())
+                    other += Mathf.PI * c.GetRadius() * c.GetRadius();
+            CytenixConfig.s_totalCytenixAreaLimit.Value = other + Mathf.PI * 400f;
+            TestWorld.Local.OnRespawn();
+
             Cursor.lockState = CursorLockMode.Locked;
             Cursor.visible = false;
             Assert.True(ShiftE(skyla, TestWorld.Local));
@@ -71,7 +79,7 @@ public class WindowTests
             Assert.True(Cursor.visible);
             Assert.Equal("Runic Skýla", Txt("Title"));
             Slider slider = W<Slider>("Zone/RadiusSegment/RadiusSlider");
-            Assert.Equal(LocalManager.GetMaxRadiusForCytenix(skyla), slider.maxValue);
+            Assert.Equal(20f, slider.maxValue, 3);
             Assert.Equal(skyla.GetRadius(), slider.value);
             foreach (Toggle toggle in Window.Find(Aegis + "Protections").GetComponentsInChildren<Toggle>())
                 Assert.True(toggle.isOn, toggle.name);
@@ -88,7 +96,7 @@ public class WindowTests
             Assert.Equal(half, skyla.GetRadius());
             Assert.Equal(half.ToString("0.0") + " m", Txt("Zone/RadiusSegment/RadiusText"));
             slider.value = 1000f;
-            Assert.Equal(LocalManager.GetMaxRadiusForCytenix(skyla), skyla.GetRadius(), 3);
+            Assert.Equal(20f, skyla.GetRadius(), 3);
             Assert.True(skyla.GetRadius() <= CytenixConfig.MaxCytenixRadius());
 
             // A toggle writes its public setting.
@@ -147,6 +155,8 @@ public class WindowTests
         }
         finally
         {
+            CytenixConfig.s_totalCytenixAreaLimit.Value = TestWorld.AreaLimit;
+            TestWorld.Local.OnRespawn();
             CloseAndReset();
             UnityEngine.Object.Destroy(stranger.gameObject);
             Cursor.lockState = CursorLockMode.None;
