@@ -137,6 +137,7 @@ namespace GalveNor
             if (!Enabled)
             {
                 Debug.Log("[Cytenix] Haldor chime sales disabled in config.");
+                trader?.m_items?.RemoveAll(ti => ti != null && s_trophyByTrade.ContainsKey(ti));
                 return;
             }
             // The exclusion check already handles null; the explicit test keeps the later trader

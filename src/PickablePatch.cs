@@ -8,8 +8,8 @@ namespace GalveNor
         public static class Pickable_Interact_Patch
         {
             /// <summary>
-            /// The bonus is added before the protection check, so it applies to unflagged pickables
-            /// too.
+            /// The bonus is added after the protection check, so a refused pick adds nothing; it
+            /// applies to unflagged pickables too.
             /// </summary>
             public static bool Prefix(Pickable __instance, Humanoid character, bool repeat, bool alt)
             {
@@ -21,17 +21,15 @@ namespace GalveNor
                     return true;
                 }
 
-                // Adds to m_amount on every Interact call, including denied ones, so repeated
-                // attempts can keep raising it.
-                __instance.m_amount += nview.GetZDO().GetInt("HarvestAmountOverride", 0);
-
-                if (!nview.GetZDO().GetBool("ProtectedPickable", false))
+                if (!nview.GetZDO().GetBool("ProtectedPickable", false) ||
+                    Cytenix.CheckAccess(character, __instance.transform.position, Cytenix.ActionType.ACTION_PICKABLE))
                 {
                     // не помечен — обычное поведение
+                    __instance.m_amount += nview.GetZDO().GetInt("HarvestAmountOverride", 0);
                     return true;
                 }
 
-                return Cytenix.CheckAccess(character, __instance.transform.position, Cytenix.ActionType.ACTION_PICKABLE);
+                return false;
             }
         }
     }

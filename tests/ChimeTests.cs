@@ -160,6 +160,10 @@ public class ChimeTests
         Assert.Equal(3200f, TestWorld.Spawn<Plant>(spot).GetGrowTime());
         Assert.True(Zdo(grown).GetBool(Cytenix.c_zdoProtectedPickable) && Zdo(far).GetBool(Cytenix.c_zdoProtectedPickable));
         Assert.Equal(0, Zdo(far).GetInt(Cytenix.c_zdoHarvestBonus));
+        Rpc(skyla, "SetPublicSetting", (int)Cytenix.ActionType.ACTION_PICKABLE, false);
+        Player stranger = GameHost.SpawnPlayer(804L, "Stranger", spot, false);
+        Assert.False(grown.Interact(stranger, false, false));
+        ZNetScene.instance.Destroy(stranger.gameObject);
         Assert.True(grown.Interact(TestWorld.Local, false, false));
         Assert.Equal(2, grown.m_amount);
 

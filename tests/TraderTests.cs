@@ -120,7 +120,10 @@ public class TraderTests
                 trader.Interact(TestWorld.Local, false, false);
                 Assert.Equal(new[] { ":2" }, Rows(trader));
             }
+            Trader stocked = NewTrader("Vendor_BlackForest(Clone)");
             CytenixConfig.s_chimeTraderEnabled.Value = false;
+            stocked.Interact(TestWorld.Local, false, false);
+            Assert.Equal(new[] { ":2" }, Rows(stocked));
             Trader haldor = NewTrader("Vendor_BlackForest(Clone)");
             haldor.Interact(TestWorld.Local, false, false);
             Assert.Equal(new[] { ":2" }, Rows(haldor));
