@@ -1,5 +1,5 @@
 // The host's part: what the game and its mod loader do around the plug-in. It loads GalveNor.Mod
-// as BepInEx does, starts a world (ZNet, an ObjectDB holding the game's Hammer, ZNetScene, the
+// as BepInEx does, starts a world (ZNet, ZNetScene, an ObjectDB holding the game's Hammer, the
 // environment) and spawns players; the example and the tests both play the game through it.
 using System.IO;
 using BepInEx;
@@ -53,15 +53,16 @@ public static class GameHost
         s_hammer = MakeItem("Hammer", "$item_hammer", 1);
         s_hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = AssetBundle.CreatePrefab("_HammerPieceTable").AddComponent<PieceTable>();
         GameObject[] gameItems = { s_hammer, MakeItem("Wood", "$item_wood"), MakeItem("Stone", "$item_stone"), MakeItem("Coins", "$item_coins", 999) };
-        s_objectDB = SceneObject<ObjectDB>("_ObjectDB", db =>
-        {
-            db.m_items.AddRange(gameItems);
-            db.m_items.AddRange(items);
-        });
+        // The scene wakes first: the plug-in looks up the scene's prefabs when the ObjectDB wakes.
         s_scene = SceneObject<ZNetScene>("_ZNetScene", scene =>
         {
             scene.m_prefabs.AddRange(gameItems);
             scene.m_prefabs.AddRange(items);
+        });
+        s_objectDB = SceneObject<ObjectDB>("_ObjectDB", db =>
+        {
+            db.m_items.AddRange(gameItems);
+            db.m_items.AddRange(items);
         });
         SceneObject<ZoneSystem>("_ZoneSystem");
         SceneObject<EnvMan>("_EnvMan");

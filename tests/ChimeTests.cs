@@ -55,8 +55,9 @@ public class ChimeTests
         if (plant.GetGrowTime() < plant.m_growTime) shown.Add("Fertility");
         CookingStation cook = TestWorld.Spawn<CookingStation>(p);
         Zdo(cook).Set("fuel", 10f);
-        typeof(CookingStation).GetMethod("UpdateFuel", Private).Invoke(cook, new object[] { 10f });
-        if (cook.GetFuel() > 9f) shown.Add("Hearth");
+        // Ten seconds of frames burn about one unit of fuel, half that with the Hearth.
+        Frame.Run(10f, 1f);
+        if (cook.GetFuel() > 9.25f) shown.Add("Hearth");
         if (SE_Rested.CalculateComfortLevel(false, p) > 1) shown.Add("Comfort");
         Smelter smelter = TestWorld.Spawn<Smelter>(p);
         Zdo(smelter).Set("fuel", 10f);

@@ -151,7 +151,17 @@ public class ContentTests
         Assert.Equal(second.timeSamples, third.timeSamples);
         Assert.NotEqual(0, third.timeSamples);
 
+        // Picked up and dropped again, a chime comes back as its prefab and joins the master too.
+        string name = third.GetComponentInParent<ItemDrop>().m_itemData.m_shared.m_name;
+        Inventory inventory = TestWorld.Local.GetInventory();
+        Assert.True(TestWorld.Local.Pickup(third.transform.root.gameObject));
+        ItemDrop.ItemData carried = inventory.GetItem(name);
+        Frame.Run(0.5f);
+        AudioSource again = ItemDrop.DropItem(carried, 1, spot, Quaternion.identity).GetComponentInChildren<AudioSource>();
+        Assert.True(inventory.RemoveOneItem(carried));
+        Assert.Equal(second.timeSamples, again.timeSamples);
+
         ZNetScene.instance.Destroy(second.transform.root.gameObject);
-        ZNetScene.instance.Destroy(third.transform.root.gameObject);
+        ZNetScene.instance.Destroy(again.transform.root.gameObject);
     }
 }

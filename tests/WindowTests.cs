@@ -169,8 +169,20 @@ public class WindowTests
         };
         try
         {
-            foreach (string button in new[] { "Forward", "Jump", "Attack", "Inventory" })
+            foreach (string button in new[] { "Forward", "Attack", "Inventory" })
                 ZInput.SetButton(button, true);
+            // Jump pressed in one frame and released in the next: (down, up) as the game reads it.
+            (bool, bool) PressAndRelease()
+            {
+                ZInput.SetButton("Jump", true);
+                Frame.Tick();
+                bool down = ZInput.GetButtonDown("Jump");
+                Frame.Tick();
+                down &= !ZInput.GetButtonDown("Jump");
+                ZInput.SetButton("Jump", false);
+                Frame.Tick();
+                return (down, ZInput.GetButtonUp("Jump") && !ZInput.GetButtonDown("Jump"));
+            }
             foreach (Action<bool> close in closers)
             {
                 ZInput.SetMouseDelta(new Vector2(3f, 4f));
@@ -182,7 +194,7 @@ public class WindowTests
                 Assert.Equal(CursorLockMode.None, Cursor.lockState);
                 Assert.True(Cursor.visible);
                 Assert.False(ZInput.GetButton("Forward"));
-                Assert.False(ZInput.GetButtonDown("Jump"));
+                Assert.Equal((false, false), PressAndRelease());
                 Assert.False(ZInput.GetButton("Attack"));
                 Assert.True(ZInput.GetButton("Inventory"));
                 Assert.Equal(Vector2.zero, ZInput.GetMouseDelta());
@@ -192,6 +204,7 @@ public class WindowTests
                 close(false);
                 Assert.Null(Window);
                 Assert.True(ZInput.GetButton("Forward"));
+                Assert.Equal((true, true), PressAndRelease());
                 Assert.Equal(new Vector2(3f, 4f), ZInput.GetMouseDelta());
                 Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
             }

@@ -18,7 +18,6 @@ public class MessageHud : MonoBehaviour
 public class HitData
 {
     public float m_damage;
-    public ZDOID m_attacker;
     private Character m_attackerCharacter;
 
     public HitData(float damage, Character attacker = null)
@@ -30,8 +29,6 @@ public class HitData
     public void SetAttacker(Character attacker)
     {
         m_attackerCharacter = attacker;
-        ZNetView view = attacker != null ? attacker.GetComponent<ZNetView>() : null;
-        m_attacker = view != null && view.IsValid() ? view.GetZDO().m_uid : ZDOID.None;
     }
 
     public Character GetAttacker() => m_attackerCharacter;
@@ -146,16 +143,7 @@ public class Player : Humanoid
     public enum PlacementStatus
     {
         Valid,
-        Invalid,
-        BlockedbyPlayer,
-        NoBuildZone,
-        PrivateZone,
-        MoreSpace,
-        NoTeleportArea,
-        ExtensiveSupport,
-        MissingStation,
-        NeedCultivated,
-        NotInDungeon
+        NoBuildZone
     }
 
     public long m_playerID;
@@ -271,6 +259,10 @@ public class ZInput
     private static readonly HashSet<KeyCode> s_keysDown = new HashSet<KeyCode>();
     private static readonly HashSet<KeyCode> s_keysPressed = new HashSet<KeyCode>();
     private static readonly HashSet<string> s_buttons = new HashSet<string>();
+    private static readonly HashSet<string> s_buttonsPressed = new HashSet<string>();
+    private static readonly HashSet<string> s_buttonsReleased = new HashSet<string>();
+    private static readonly HashSet<string> s_buttonsDown = new HashSet<string>();
+    private static readonly HashSet<string> s_buttonsUp = new HashSet<string>();
     private static Vector2 s_mouseDelta;
 
     static ZInput()
@@ -289,10 +281,10 @@ public class ZInput
 
     public static void SetButton(string name, bool down)
     {
-        if (down)
-            s_buttons.Add(name);
-        else
-            s_buttons.Remove(name);
+        if (down && s_buttons.Add(name))
+            s_buttonsPressed.Add(name);
+        if (!down && s_buttons.Remove(name))
+            s_buttonsReleased.Add(name);
     }
 
     public static void SetMouseDelta(Vector2 delta) => s_mouseDelta = delta;
@@ -300,16 +292,23 @@ public class ZInput
     public static bool GetKey(KeyCode key, bool logWarning = true) => s_keys.Contains(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => s_keysDown.Contains(key);
     public static bool GetButton(string name) => s_buttons.Contains(name);
-    public static bool GetButtonDown(string name) => s_buttons.Contains(name);
-    public static bool GetButtonUp(string name) => false;
+    public static bool GetButtonDown(string name) => s_buttonsDown.Contains(name);
+    public static bool GetButtonUp(string name) => s_buttonsUp.Contains(name);
     public static Vector2 GetMouseDelta() => s_mouseDelta;
 
-    // Once a frame, before Update: keys pressed since the last frame read as "down" for this one.
+    // Once a frame, before Update: keys and buttons pressed since the last frame read as "down" for
+    // this one, buttons released since then as "up".
     public void InternalUpdate()
     {
         s_keysDown.Clear();
         s_keysDown.UnionWith(s_keysPressed);
         s_keysPressed.Clear();
+        s_buttonsDown.Clear();
+        s_buttonsDown.UnionWith(s_buttonsPressed);
+        s_buttonsPressed.Clear();
+        s_buttonsUp.Clear();
+        s_buttonsUp.UnionWith(s_buttonsReleased);
+        s_buttonsReleased.Clear();
     }
 }
 

@@ -11,20 +11,15 @@ using UnityEngine;
 
 public static class StringExtensionMethods
 {
+    // The same in every run, unlike string.GetHashCode: 32-bit FNV-1a over the UTF-16 code units.
     public static int GetStableHashCode(this string str)
     {
         unchecked
         {
-            int hash1 = 5381;
-            int hash2 = hash1;
-            for (int i = 0; i < str.Length && str[i] != '\0'; i += 2)
-            {
-                hash1 = ((hash1 << 5) + hash1) ^ str[i];
-                if (i == str.Length - 1 || str[i + 1] == '\0')
-                    break;
-                hash2 = ((hash2 << 5) + hash2) ^ str[i + 1];
-            }
-            return hash1 + hash2 * 1566083941;
+            uint hash = 2166136261;
+            foreach (char c in str)
+                hash = (hash ^ c) * 16777619;
+            return (int)hash;
         }
     }
 }
@@ -112,7 +107,6 @@ public class ZPackage
     }
 
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int Size() => (int)m_stream.Length;
 
     internal void WriteParam(object value)
     {
@@ -401,7 +395,6 @@ public class ZRoutedRpc
     public void Register(string name, Action<long> f) => m_functions.Add(name, new Type[0], (s, a) => f(s));
     public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name, new[] { typeof(T) }, (s, a) => f(s, (T)a[0]));
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name, new[] { typeof(T), typeof(U) }, (s, a) => f(s, (T)a[0], (U)a[1]));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions.Add(name, new[] { typeof(T), typeof(U), typeof(V) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
         InvokeRoutedRPC(ZNet.instance == null || ZNet.instance.IsServer() ? ZNet.GetUID() : GetServerPeerID(), methodName, parameters);

@@ -9,14 +9,13 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     private void Awake()
     {
         instance = this;
-        foreach (GameObject prefab in m_prefabs.Concat(m_nonNetViewPrefabs))
+        foreach (GameObject prefab in m_prefabs)
             m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
@@ -112,15 +111,15 @@ public class ItemDrop : MonoBehaviour
         public string m_name = "";
         public string m_description = "";
         public int m_maxStackSize = 1;
-        public int m_value;
-        public float m_weight = 1f;
         public PieceTable m_buildPieces;
     }
 
+    // An item in the world drops as the prefab it was made from, found by its name in the ObjectDB.
     private void Awake()
     {
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(gameObject.name.Replace("(Clone)", ""));
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(gameObject.name.Replace("(Clone)", "")) : null;
+        if (prefab != null)
+            m_itemData.m_dropPrefab = prefab;
     }
 
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)

@@ -275,11 +275,14 @@ public class CookingStation : MonoBehaviour
 
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public float m_secPerFuel = 10f;
+    private const int c_slots = 3;
     private ZNetView m_nview;
+    private double m_lastUpdate = -1;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        InvokeRepeating(nameof(UpdateCooking), 0f, 1f);
     }
 
     private ItemConversion GetItemConversion(string itemName) =>
@@ -292,9 +295,25 @@ public class CookingStation : MonoBehaviour
         m_nview.GetZDO().Set("fuel", Mathf.Max(0f, GetFuel() - dt / m_secPerFuel));
     }
 
+    // While it has fuel, the station burns it for the time since the last update and each slot
+    // still cooking (status 0) advances by that time, done (status 1) at its conversion's cook time.
     private void UpdateCooking()
     {
-        UpdateFuel(Time.deltaTime);
+        if (m_nview == null || !m_nview.IsOwner())
+            return;
+        double now = ZNet.instance.GetTimeSeconds();
+        float dt = m_lastUpdate < 0 ? 0f : (float)(now - m_lastUpdate);
+        m_lastUpdate = now;
+        if (GetFuel() <= 0f)
+            return;
+        UpdateFuel(dt);
+        for (int slot = 0; slot < c_slots; slot++)
+        {
+            GetSlot(slot, out string itemName, out float cookedTime, out int status);
+            ItemConversion conversion = GetItemConversion(itemName);
+            if (conversion != null && status == 0)
+                SetSlot(slot, itemName, cookedTime + dt, cookedTime + dt >= conversion.m_cookTime ? 1 : 0);
+        }
     }
 
     public void GetSlot(int slot, out string itemName, out float cookedTime, out int status)

@@ -18,7 +18,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> m_calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
         public void RemoveAllListeners() => m_calls.Clear();
 
         public void Invoke()
@@ -33,7 +32,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
         public void RemoveAllListeners() => m_calls.Clear();
 
         public void Invoke(T0 arg0)
@@ -146,18 +144,11 @@ namespace UnityEngine.UI
     }
 
     public abstract class LayoutGroup : MonoBehaviour { }
-    public class HorizontalLayoutGroup : LayoutGroup { }
-    public class VerticalLayoutGroup : LayoutGroup { }
     public class ContentSizeFitter : MonoBehaviour { }
     public class LayoutElement : MonoBehaviour { }
 }
 
 namespace UnityEngine.EventSystems
 {
-    public class EventSystem : MonoBehaviour
-    {
-        public static EventSystem current { get; private set; }
-
-        private void Awake() => current = this;
-    }
+    public class EventSystem : MonoBehaviour { }
 }
