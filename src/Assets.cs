@@ -251,6 +251,7 @@ namespace GalveNor
 
       if (!db.m_items.Contains(s_balmyPrefab))
         db.m_items.Add(s_balmyPrefab);
+      AddToZNetScene(s_balmyPrefab);
 
       if (itemByHash != null)
         itemByHash[s_balmyPrefab.name.GetStableHashCode()] = s_balmyPrefab;
@@ -286,6 +287,7 @@ namespace GalveNor
 
         if (!db.m_items.Contains(prefab))
           db.m_items.Add(prefab);
+        AddToZNetScene(prefab);
         if (itemByHash != null)
           itemByHash[prefab.name.GetStableHashCode()] = prefab;
 
@@ -358,6 +360,20 @@ namespace GalveNor
       EnsureAddedUtilityChimes(db, itemByHash);
       MethodInfo updateMethod = AccessTools.DeclaredMethod(typeof(ObjectDB), "UpdateRegisters");
       updateMethod?.Invoke(db, null);
+    }
+
+    // The synthesized chimes are network prefabs too, so their dropped and saved items resolve by
+    // name; the scene is awake by the time an ObjectDB pass clones them.
+    private static void AddToZNetScene(GameObject prefab)
+    {
+      ZNetScene scene = ZNetScene.instance;
+      if (scene == null)
+        return;
+      if (!scene.m_prefabs.Contains(prefab))
+        scene.m_prefabs.Add(prefab);
+      FieldInfo field = typeof(ZNetScene).GetField("m_namedPrefabs", BindingFlags.NonPublic | BindingFlags.Instance);
+      if (field != null)
+        ((Dictionary<int, GameObject>) field.GetValue(scene))[prefab.name.GetStableHashCode()] = prefab;
     }
 
     // Inactive parent of the synthesized chime prefabs, kept across scene loads.

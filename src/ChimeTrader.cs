@@ -153,6 +153,7 @@ namespace GalveNor
 
             // The first pass drops rows this class added earlier; the second also drops any row
             // whose prefab is one of the chime drops, even if it was never tracked.
+            var before = new List<Trader.TradeItem>(trader.m_items);
             trader.m_items.RemoveAll(ti => ti != null && s_trophyByTrade.ContainsKey(ti));
             trader.m_items.RemoveAll(ti =>
             {
@@ -164,12 +165,11 @@ namespace GalveNor
                 }
                 return false;
             });
-            // After both removals this list is normally empty; the loop prunes map entries still
-            // referenced by the trader's list.
+            // The loop prunes the map entries of this trader's rows that the removals dropped.
             var remove = new List<Trader.TradeItem>();
             foreach (var kv in s_trophyByTrade)
             {
-                if (trader.m_items.Contains(kv.Key))
+                if (before.Contains(kv.Key))
                     remove.Add(kv.Key);
             }
             foreach (var r in remove)

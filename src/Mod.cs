@@ -66,9 +66,9 @@ namespace GalveNor
 
         private void ReadConfigValues(object sender, FileSystemEventArgs e)
         {
-            // Only the server reloads from disk; clients get values via ServerSync. Throws if
+            // Only the server reloads from disk; clients get values via ServerSync. Skipped while
             // ZNet.instance is null, such as before a world loads.
-            if (!ZNet.instance.IsServer() || !File.Exists(Config.ConfigFilePath)) return;
+            if (ZNet.instance == null || !ZNet.instance.IsServer() || !File.Exists(Config.ConfigFilePath)) return;
 
             Config.Reload();
         }

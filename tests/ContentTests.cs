@@ -138,6 +138,8 @@ public class ContentTests
         // A synthesized chime as well as a bundle one joins at the master's position and plays.
         AudioSource second = Drop(ChimeType.CHIME_CLEAR, spot);
         Assert.True(second.gameObject.activeInHierarchy);
+        // Its prefab is a network prefab, so the dropped item's ZDO resolves on reload and on other clients.
+        Assert.Same(PerkConfig.s_chimePrefabMap[ChimeType.CHIME_CLEAR], ZNetScene.instance.GetPrefab(second.GetComponentInParent<ZNetView>().GetZDO().GetPrefab()));
         Assert.True(second.GetComponent<ZSFX>().IsPlaying());
         Assert.NotEqual(0, master.timeSamples);
         Assert.Equal(master.timeSamples, second.timeSamples);

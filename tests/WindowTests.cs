@@ -152,6 +152,16 @@ public class WindowTests
             Assert.True(ShiftE(skyla, TestWorld.Local));
             Assert.Null(Window);
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+
+            // A second Skýla, placed with the budget spent (radius 0) and then given 10 m of room:
+            // the slider's 20 m from the first does not become its radius.
+            Cytenix second = TestWorld.PlaceSkyla(TestWorld.Local, spot + new Vector3(100f, 0f, 0f));
+            CytenixConfig.s_totalCytenixAreaLimit.Value += Mathf.PI * 100f;
+            TestWorld.Local.OnRespawn();
+            Assert.True(ShiftE(second, TestWorld.Local));
+            Assert.Equal(10f, W<Slider>("Zone/RadiusSegment/RadiusSlider").maxValue, 3);
+            Assert.Equal(0f, W<Slider>("Zone/RadiusSegment/RadiusSlider").value);
+            Assert.Equal(0f, second.GetRadius());
         }
         finally
         {

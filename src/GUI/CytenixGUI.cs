@@ -279,6 +279,9 @@ namespace GalveNor.GUI
                 max = 0f;
             }
 
+            // The previous ward's value goes first, so the new range clamps nothing and does not
+            // call OnRadiusChanged with it on this ward.
+            s_radiusSlider.SetValueWithoutNotify(0f);
             s_radiusSlider.minValue = 0f;
             s_radiusSlider.maxValue = max;
             // Sets the value without notify, so opening the window does not call OnRadiusChanged

@@ -125,9 +125,9 @@ namespace UnityEngine.UI
         [SerializeField] private float m_minValue, m_maxValue = 1f, m_value;
         [field: SerializeField] public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
-        // Changing the range re-clamps the value silently; only a user change notifies.
-        public float minValue { get => m_minValue; set { m_minValue = value; m_value = Clamp(m_value); } }
-        public float maxValue { get => m_maxValue; set { m_maxValue = value; m_value = Clamp(m_value); } }
+        // Changing the range re-clamps the value, and a value it changes notifies as a user change does.
+        public float minValue { get => m_minValue; set { m_minValue = value; Set(m_value, true); } }
+        public float maxValue { get => m_maxValue; set { m_maxValue = value; Set(m_value, true); } }
         public float value { get => m_value; set => Set(value, true); }
 
         public void SetValueWithoutNotify(float input) => Set(input, false);
