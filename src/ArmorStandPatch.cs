@@ -7,7 +7,7 @@ namespace GalveNor
         [HarmonyPatch(typeof(ArmorStand), "UseItem")]
         public static class ArmorStand_UseItem_Patch
         {
-            public static bool Prefix(ItemStand __instance, Switch caller, Humanoid user, ItemDrop.ItemData item)
+            public static bool Prefix(ArmorStand __instance, Switch caller, Humanoid user, ItemDrop.ItemData item)
             {
                 // Returning false skips the vanilla UseItem, so a denied check or a null instance
                 // means the item is never placed.

@@ -6,7 +6,7 @@ namespace GalveNor
   class SE_Rested_Patch
   {
     [HarmonyPatch(typeof(SE_Rested), "CalculateComfortLevel", typeof(bool), typeof(Vector3))]
-    public static class FE_Resteed_CalculateComfortLevel_Patch
+    public static class SE_Rested_CalculateComfortLevel_Patch
     {
       /// <summary>
       /// Adds 3 comfort wherever a comfort chime covers the position, on top of the game's own

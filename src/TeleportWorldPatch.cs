@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace GalveNor
 {
-    internal class TeleporWorld
+    internal class TeleportWorldPatch
     {
         [HarmonyPatch(typeof(TeleportWorld), nameof(TeleportWorld.Interact))]
         public static class TeleportWorld_Interact_Patch
