@@ -315,7 +315,7 @@ namespace GalveNor
 
             // Uses wall-clock time since Awake, only for the pulse phase. The value is not
             // synchronised between clients.
-            float deltaTime = (float)(DateTime.Now - m_awakeTime).TotalSeconds;
+            float timeSinceAwake = (float)(DateTime.Now - m_awakeTime).TotalSeconds;
             float power = GetCytenixPower();
             float sinPower = 0f;
             if (IsActive())
@@ -324,7 +324,7 @@ namespace GalveNor
                 // The pulse swings between 0 and the current power, so at power 0.5 it runs
                 // 0..0.5. At full power it holds steady at 1.
                 sinPower = power < 1
-                    ? (float)((Math.Cos(deltaTime / c_pulseTimeSecs * Math.PI * 2) * 0.5 + 0.5) * power)
+                    ? (float)((Math.Cos(timeSinceAwake / c_pulseTimeSecs * Math.PI * 2) * 0.5 + 0.5) * power)
                     : 1f;
             }
             m_model.material.SetColor("_EmissionColor", Color.Lerp(Color.black, color, sinPower));
@@ -476,7 +476,7 @@ namespace GalveNor
             // to 2.5 s by default.
             s_lastHovered = this;
             s_lastHoveredTime = Time.time;
-            string cytenix = IsActive() ? "Deactivate" : "Activate";
+            string toggleAction = IsActive() ? "Deactivate" : "Activate";
             string statusText = "Power: Inactive";
             if (IsActive())
             {
@@ -496,7 +496,7 @@ namespace GalveNor
             }
             return $"Runic Skýla\n"
                 + $"{statusText}\n"
-                + $"[<color=yellow>E</color>] {cytenix}\n"
+                + $"[<color=yellow>E</color>] {toggleAction}\n"
                 + $"[<color=yellow>Shift+E</color>] Configure\n"
                 + $"[<color=yellow>Ctrl+E</color>] Vinir (nearest)";
         }

@@ -20,8 +20,8 @@ namespace GalveNor
                     return false;
 
                 // EXCEPTION: Never interfere with random flying birds
-                RandomFlyingBird RandomBird = __instance.GetComponent<RandomFlyingBird>();
-                if (RandomBird != null)
+                RandomFlyingBird randomBird = __instance.GetComponent<RandomFlyingBird>();
+                if (randomBird != null)
                 {
                     return true; // Allow the original method to execute, and skip from furthered checks below.
                 }

@@ -235,9 +235,9 @@ namespace GalveNor
       {
         Debug.Log($"CytenixManager :: Encoding data of {s_playerCytenixMap[playerID].Count} {"Skýla"} for playerID {playerID}");
         pkg.Write(s_playerCytenixMap[playerID].Count);
-        foreach (var uuid in s_playerCytenixMap[playerID])
+        foreach (var zdo in s_playerCytenixMap[playerID])
         {
-          pkg.Write(uuid.m_uid);
+          pkg.Write(zdo.m_uid);
         }
       }
       else
