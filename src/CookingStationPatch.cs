@@ -19,7 +19,7 @@ namespace GalveNor
             // of fuel.
             if (!Applies(__instance))
                 return;
-            dt *= 0.5f;
+            dt *= PerkConfig.Cooking.c_fuelBurnRateFactor;
         }
 
         [HarmonyPatch(typeof(CookingStation), "UpdateCooking")]

@@ -18,7 +18,7 @@ namespace GalveNor
         {
           return;
         }
-        __result += 3;
+        __result += PerkConfig.Comfort.c_comfortBoost;
       }
     }
   }

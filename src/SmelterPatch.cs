@@ -91,7 +91,7 @@ namespace GalveNor
                     return;  // Only slow down if fuel is burnt
                 // deltaFuel is negative, so this gives back half of the amount burned. Example:
                 // going from 10 to 9 gives delta -1 and a new value of 9.5.
-                float newFuel = fuel - (deltaFuel * 0.5f);  // Double duration
+                float newFuel = fuel - (deltaFuel * PerkConfig.Industry.c_fuelBurnRateFactor);  // Double duration
                 // This inner SetFuel call re-enters the patch, but by then the fuel has risen, so
                 // its postfix returns early.
                 SetFuel(__instance, newFuel);
@@ -119,7 +119,7 @@ namespace GalveNor
                 if (deltaTime <= 0)
                     return;  // Only speed up if time passes
                 // Example: going from 2.0 to 3.0 becomes 3.2.
-                float newTime = __state + (deltaTime * 1.20f);
+                float newTime = __state + (deltaTime * PerkConfig.Industry.c_bakeRateFactor);
                 s_scaling = true;
                 SetBakeTimer(__instance, newTime);
                 s_scaling = false;
