@@ -96,7 +96,6 @@ namespace GalveNor
                 if (ghost == null || !IsCytenix(ghost))
                     return;
 
-                float _;
                 if (!IsBlocked(ghost.transform.position, out _))
                     return;
 

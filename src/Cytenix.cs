@@ -182,8 +182,7 @@ namespace GalveNor
             // The upper bound is floored at 0, so a negative cap from the managers yields radius 0
             // instead of an inverted clamp range. The result always lies in [0, min(config max,
             // manager max)].
-            float finalRadius = Mathf.Clamp(radius, 0f, Mathf.Max(0, cap));
-            return finalRadius;
+            return Mathf.Clamp(radius, 0f, Mathf.Max(0, cap));
         }
 
         // Time since last update
@@ -235,7 +234,7 @@ namespace GalveNor
                 }
             }
 
-            m_nview.Register("ToggleEnabled", new Action<long>(RPC_ToggleEnabled));
+            m_nview.Register("ToggleEnabled", RPC_ToggleEnabled);
             m_nview.Register<long>("TogglePermitted", RPC_TogglePermitted);
             m_nview.Register<int>("AddChime", RPC_AddChime);
             m_nview.Register<float>("SetRadius", RPC_SetRadius);
@@ -278,13 +277,13 @@ namespace GalveNor
             // advancing while switched off. Inactive time is therefore never credited later.
             // Clamping to 0..5 s caps catch-up after a stall or a backwards clock at five seconds
             // per tick.
-            double deltaTime = Mathf.Clamp((float)GetDeltaTime(), 0f, 5f);
+            float deltaTime = Mathf.Clamp((float)GetDeltaTime(), 0f, 5f);
             if (!IsActive())
                 return;
 
             // Power rises linearly to 1 over PowerUpTimeSecs. With 600 s configured, each 1 s tick
             // adds 1/600 ≈ 0.00167, so an empty Skýla fills in ten minutes of active ticks.
-            float power = Mathf.Min(1f, GetCytenixPower() + (float)deltaTime / CytenixConfig.PowerUpTimeSecs());
+            float power = Mathf.Min(1f, GetCytenixPower() + deltaTime / CytenixConfig.PowerUpTimeSecs());
             m_nview.GetZDO().Set(c_zdoCytenixPower, power);
 
         }

@@ -127,7 +127,7 @@ namespace GalveNor
                 case Cytenix.ChimeType.CHIME_INDUSTRY:
                     return "Smelters and kilns run faster and use half the fuel.";
                 case Cytenix.ChimeType.CHIME_VIGOUR:
-                    return $"Everything you do in range costs ~{25}% less stamina.";
+                    return "Everything you do in range costs ~25% less stamina.";
                 case Cytenix.ChimeType.CHIME_WARMTH:
                     return "Cold and Freezing cannot take hold inside the Skýla range.";
                 case Cytenix.ChimeType.CHIME_EMBERS:

@@ -37,7 +37,7 @@ namespace GalveNor
                     return;
                 }
 
-                var cytenix = (__instance).gameObject.GetComponent<Cytenix>();
+                var cytenix = __instance.gameObject.GetComponent<Cytenix>();
                 if (cytenix == null)
                 {
                     return;

@@ -56,7 +56,7 @@ namespace GalveNor
         RegisterCytenix(creator, zdo);
       }
 
-      Debug.Log($"CytenixManager::Initialize - found {allZDOs.Count} {"Skýla"} ZDOs");
+      Debug.Log($"CytenixManager::Initialize - found {allZDOs.Count} {Cytenix.c_cytenixShortName} ZDOs");
       LoadSpecialPlayerList();
       s_initialized = true;
     }
@@ -233,7 +233,7 @@ namespace GalveNor
 
       if (s_playerCytenixMap.ContainsKey(playerID))
       {
-        Debug.Log($"CytenixManager :: Encoding data of {s_playerCytenixMap[playerID].Count} {"Skýla"} for playerID {playerID}");
+        Debug.Log($"CytenixManager :: Encoding data of {s_playerCytenixMap[playerID].Count} {Cytenix.c_cytenixShortName} for playerID {playerID}");
         pkg.Write(s_playerCytenixMap[playerID].Count);
         foreach (var zdo in s_playerCytenixMap[playerID])
         {

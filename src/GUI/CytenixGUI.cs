@@ -160,7 +160,7 @@ namespace GalveNor.GUI
 
             // This component's Update is the only thing that calls Tick. Tick handles the deferred
             // re-centre, the per-frame input lock and closing on Escape.
-            var runner = s_wardGUI.AddComponent<CytenixGUIRunner>();
+            s_wardGUI.AddComponent<CytenixGUIRunner>();
 
             // Reflection fallbacks for input lock (Valheim version-dependent)
             s_miSetTakeInput = FindBoolSetterMethod(typeof(Player), new[] { "SetTakeInput", "SetInput", "SetPlayerInput" });
